@@ -215,6 +215,46 @@ internal sealed class BridatorApi(Uri origin) : IDisposable
         Session = null;
     }
 
+    /// <summary>Pause before the notice stream is opened again after it ended or failed.</summary>
+    private static readonly TimeSpan NoticeRetry = TimeSpan.FromSeconds(5);
+
+    /// <summary>
+    /// Follows the server's notice stream, server-sent events whose data lines each hold one notice
+    /// as JSON, and opens it again after it ends or fails. Returns false once the session is gone:
+    /// the cookie expired or the server answers 401 or 403.
+    /// </summary>
+    /// <param name="onNotice">Receives each notice, on the caller's context.</param>
+    /// <param name="cancellation">Ends the stream; the wait then throws OperationCanceledException.</param>
+    internal async Task<bool> FollowNoticesAsync(Action<Notice> onNotice, CancellationToken cancellation)
+    {
+        while (Session is not null)
+        {
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, "/api/desktop/notices");
+                request.Headers.Accept.ParseAdd("text/event-stream");
+                // Only the headers fall under the client's 15-second timeout; the stream itself stays open.
+                using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
+                if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                    return false;
+                response.EnsureSuccessStatusCode();
+                using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellation));
+                while (await reader.ReadLineAsync(cancellation) is { } line)
+                {
+                    if (line.StartsWith("data:", StringComparison.Ordinal)
+                        && JsonSerializer.Deserialize<Notice>(line[5..], Json) is { } notice)
+                        onNotice(notice);
+                }
+            }
+            catch (Exception exception) when (exception is HttpRequestException or IOException or JsonException
+                or TaskCanceledException && !cancellation.IsCancellationRequested)
+            {
+            }
+            await Task.Delay(NoticeRetry, cancellation);
+        }
+        return false;
+    }
+
     /// <summary>Frees every owned resource. Safe to call multiple times.</summary>
     public void Dispose() => client?.Dispose();
 }

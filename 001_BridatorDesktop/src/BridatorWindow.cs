@@ -416,6 +416,54 @@ public partial class BridatorWindow : Window
         }
     }
 
+    private async void Login_Click(object sender, RoutedEventArgs e)
+    {
+        // A second click cancels the attempt in progress and starts over with a new code.
+        signInLifetime?.Cancel();
+        var lifetime = signInLifetime = new CancellationTokenSource();
+        Status.Visibility = Visibility.Collapsed;
+        Pin.Text = "";
+        try
+        {
+            // Only the verifier's hash leaves the client now; the verifier itself redeems the session.
+            var verifier = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            var flow = await api.BeginSignInAsync(verifier, lifetime.Token);
+            Pin.Text = flow.Pin;
+            Login.Content = "Получить новый код";
+            // The site asks for this PIN after Steam sign-in in the user's own browser.
+            TryOpenExternal(new Uri(profile.Origin, "/login"));
+            var signedIn = await api.WaitForSignInAsync(flow, verifier, lifetime.Token);
+            if (signInLifetime != lifetime)
+                return;
+            Pin.Text = "";
+            if (!signedIn)
+            {
+                DisplayStatus("Код больше не действует. Нажмите кнопку, чтобы получить новый.");
+                return;
+            }
+            SaveSession();
+            signOut.Enabled = true;
+            Open();
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception)
+            when (exception is HttpRequestException or InvalidDataException or OperationCanceledException
+                or System.Text.Json.JsonException)
+        {
+            if (signInLifetime == lifetime)
+                DisplayStatus(exception.Message);
+        }
+        finally
+        {
+            if (signInLifetime == lifetime)
+                signInLifetime = null;
+            lifetime.Dispose();
+        }
+    }
+
     private void StartNotices()
     {
         if (noticeLifetime is not null)
@@ -628,6 +676,7 @@ public partial class BridatorWindow : Window
         if (!IsExiting && !Dispatcher.HasShutdownStarted)
         {
             e.Cancel = true;
+            signInLifetime?.Cancel();
             HideToTray();
         }
         base.OnClosing(e);
