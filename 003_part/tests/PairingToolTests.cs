@@ -38,11 +38,13 @@ public class PairingToolTests
         Assert.Equal(0, await tool.ExitAsync());
     }
 
-    [Fact]
-    public async Task Main_flow_reads_the_config_file_registers_and_reports_the_paired_device()
+    [Theory]
+    [InlineData]
+    [InlineData("--phase", "receiver")]
+    public async Task Main_flow_reads_the_config_file_registers_and_reports_the_paired_device(params string[] phase)
     {
         var server = Guid.NewGuid();
-        using var tool = Tool.Start("--config-path", Config("RUST_PLUS_PLAYER_ID = 5", "RUST_PLUS_AUTH_TOKEN = \"token\""), "--player-id", "5", "--server-id", server.ToString());
+        using var tool = Tool.Start([.. phase, "--config-path", Config("RUST_PLUS_PLAYER_ID = 5", "RUST_PLUS_AUTH_TOKEN = \"token\""), "--player-id", "5", "--server-id", server.ToString()]);
 
         Assert.Equal("READY_TO_PAIR", await tool.LineAsync());
         Assert.Equal("READY_TO_PAIR", await tool.LineAsync());
