@@ -48,7 +48,7 @@ internal sealed record Notice(string Id, string Kind, string Detail, string Titl
     {
         "alarm" => "Тревога на базе",
         "upkeep" => "Содержание базы",
-        _ => Title ?? "Bridator",
+        _ => string.IsNullOrWhiteSpace(Title) ? "Bridator" : Title,
     };
 
     /// <summary>Notification body.</summary>
@@ -107,7 +107,7 @@ internal sealed class BridatorApi(Uri origin) : IDisposable
             var cookie = cookies.GetCookies(_origin)[CookieName];
             // The cookie is accepted only if its value is exactly 43 characters, it is not flagged
             // expired, and its expiry is still in the future.
-            return cookie is { Value.Length: 43, Expired: false } && cookie.Expires > DateTime.UtcNow
+            return cookie is { Value.Length: 43, Expired: false } && cookie.Expires.ToUniversalTime() > DateTime.UtcNow
                 ? new Session(cookie.Value, cookie.Expires.ToUniversalTime())
                 : null;
         }

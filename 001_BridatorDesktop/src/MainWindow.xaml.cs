@@ -29,8 +29,8 @@ public partial class MainWindow : Window
 
     public async Task ReceiveLaunchAsync(string launch)
     {
-        // A new launch cancels the previous attempt; that attempt's finally then sees a different
-        // operation and keeps the new source.
+        // A new launch cancels the previous attempt; that attempt's catch and finally then see a
+        // different operation and keep the new source, status and progress.
         operation?.Cancel();
         var current = operation = new CancellationTokenSource();
         Progress.IsIndeterminate = true;
@@ -72,13 +72,12 @@ public partial class MainWindow : Window
                 catch { UpdateStatus("Сервер подключён. Вернитесь в Bridator вручную.", true); }
             }
         }
-        catch (OperationCanceledException) { UpdateStatus(closeAfterPair ? "Сервер уже привязан. Окно закроется." : "Подключение отменено.", true); }
+        catch (OperationCanceledException) { if (operation == current) UpdateStatus(closeAfterPair ? "Подключение отменено. Окно закроется." : "Подключение отменено.", true); }
         catch { UpdateStatus("Начните подключение заново в Bridator.", true); }
         finally
         {
-            Progress.IsIndeterminate = false;
             // Cleared only if no newer launch has replaced it.
-            if (operation == current) operation = null;
+            if (operation == current) { Progress.IsIndeterminate = false; operation = null; }
             if (closeAfterPair)
             {
                 await Task.Delay(TimeSpan.FromSeconds(3));
