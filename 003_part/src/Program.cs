@@ -77,7 +77,7 @@ internal class Program
             Credentials cachedCredentials = DeserializeCachedCredentials(cached);
             // Token must be non-empty, at most 4096 characters and free of control characters;
             // OwnerAuthToken already returns null when the file's player id differs.
-            { string[] lines = await File.ReadAllLinesAsync(Path.GetFullPath(configPath), deadline.Token); authToken = OwnerAuthToken(lines, player); if (string.IsNullOrEmpty(authToken) || authToken.Length > 4096 || authToken.Any(char.IsControl)) throw new InvalidDataException("An active owner binding is required"); }
+            string[] lines = await File.ReadAllLinesAsync(Path.GetFullPath(configPath), deadline.Token); authToken = OwnerAuthToken(lines, player); if (string.IsNullOrEmpty(authToken) || authToken.Length > 4096 || authToken.Any(char.IsControl)) throw new InvalidDataException("An active owner binding is required");
             Credentials credentials = await KnownOrFreshCredentials(cachedCredentials);
             expectedPush = credentials.ExpoPushToken ?? throw new InvalidOperationException("Missing push endpoint");
             // A missing or malformed server id makes Guid.Parse throw here, ending in exit code 1.
