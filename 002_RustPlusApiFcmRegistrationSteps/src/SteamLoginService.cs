@@ -84,11 +84,11 @@ public sealed class SteamLoginService
         {
             // If any snap installs were skipped, the reason lists their paths. Otherwise it says
             // that no browser was found at all.
-            var skippedSnap = search.SkippedSnapPaths.Count > 0
+            var reason = search.SkippedSnapPaths.Count > 0
                 ? $"Snap browsers are not supported ({string.Join(", ", search.SkippedSnapPaths)})."
                 : "No Chrome, Edge, Brave or Chromium browser was found.";
 
-            return await ReadPastedAddressAsync(skippedSnap, loginUrl, cancellationToken)
+            return await ReadPastedAddressAsync(reason, loginUrl, cancellationToken)
                 .ConfigureAwait(false);
         }
 

@@ -188,12 +188,12 @@ internal sealed class BrowserLocator
         var userInstallation = Path.Combine(this.environment.HomeDirectory, ".local", "share", "flatpak", "app");
         foreach (var candidate in FlatpakApps)
         {
-            var skeltonPath = Path.Combine("/var/lib/flatpak/app", candidate.App);
+            var systemPath = Path.Combine("/var/lib/flatpak/app", candidate.App);
             var userPath = Path.Combine(userInstallation, candidate.App);
             // An app counts as installed if its folder exists system-wide or under the user's
             // home. The first listed match is started as flatpak run with its app id, which is
             // also recorded.
-            if (!this.environment.DirectoryExists(skeltonPath) && !this.environment.DirectoryExists(userPath))
+            if (!this.environment.DirectoryExists(systemPath) && !this.environment.DirectoryExists(userPath))
             {
                 continue;
             }
