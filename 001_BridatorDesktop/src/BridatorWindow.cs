@@ -61,7 +61,7 @@ public partial class BridatorWindow : Window
     /// Null while the sign-in scene is shown. After each await, code compares it with its own view
     /// to notice that the browser was disposed or replaced in the meantime.
     /// </summary>
-    private global::Microsoft.Web.WebView2.Wpf.WebView2? browser;
+    private Microsoft.Web.WebView2.Wpf.WebView2? browser;
     /// <summary>
     /// Marks the current notice stream; stream callbacks compare it with their own source, so a
     /// stale stream neither shows notices nor resets the session.
@@ -260,7 +260,7 @@ public partial class BridatorWindow : Window
             }
             return;
         }
-        var view = new global::Microsoft.Web.WebView2.Wpf.WebView2();
+        var view = new Microsoft.Web.WebView2.Wpf.WebView2();
         browser = view;
         // The view is added before the awaits so the sign-in scene hides at once; the identity
         // checks after each await stop a view disposed meanwhile by hiding or sign-out.

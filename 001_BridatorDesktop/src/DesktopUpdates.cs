@@ -7,20 +7,20 @@
  * it runs the installer silently into a per-version folder and launches the installed executable
  * with the current process ID, so the new instance can take over the mutex.
  */
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-
-namespace Bridator.Desktop;
-using System;
-using System.Linq;
-using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+
+namespace Bridator.Desktop;
 
 internal sealed record WindowsRelease(string Version, long Size, string Sha256, string Signature)
 {
@@ -160,9 +160,8 @@ internal static class DesktopUpdates
             if (FileVersionInfo.GetVersionInfo(path).ProductVersion?.Trim() != release.Version) throw new InvalidDataException();
             token.ThrowIfCancellationRequested();
             stage("Устанавливаем обновление…");
-            var values = new[] { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Programs", "Bridator", "versions", release.Version };
-            string directory = Path.Combine(values);
+            string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Programs", "Bridator", "versions", release.Version);
             ProcessStartInfo installInfo = new(path) { UseShellExecute = false };
             foreach (string value in new[] { "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART",
                 "/NOCLOSEAPPLICATIONS", "/NORESTARTAPPLICATIONS", "/DIR=" + directory })
